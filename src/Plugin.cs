@@ -60,6 +60,10 @@ public sealed class Plugin : BasePlugin
         DroneHooks.Apply(harmony, desk, log.Write);
         BasketHooks.Apply(harmony, desk, log.Write);
         GameToastHooks.Apply(harmony, desk, log.Write);
+        PopupHooks.Use(switches);
+        DroneHooks.Use(switches);
+        BasketHooks.Use(switches);
+        GameToastHooks.Use(switches);
 
         // On a settings change all ten entries are read again and the same Switches value goes to
         // every consumer, so none of them works from an older set than the rest.

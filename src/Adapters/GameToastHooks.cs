@@ -136,7 +136,7 @@ internal static class GameToastHooks
     /// <summary>Passes on whether the game shows its toast, counting it as an unlock on screen unless handling is off.</summary>
     private static bool Showing(GameToastHandling handling, bool isGameShowing, out bool isCounted)
     {
-        isCounted = isGameShowing && handling != GameToastHandling.Off;
+        isCounted = isGameShowing && handling != GameToastHandling.Leave;
         if (isCounted) _unlocksShowing++;
         return isGameShowing;
     }

@@ -20,15 +20,15 @@ internal static class HookPatch
     /// <paramref name="hooks"/>, logging either the success or what is lost.
     /// </summary>
     /// <param name="target">Null records the miss rather than throwing one.</param>
-    /// <param name="done">Logged once it is in place.</param>
+    /// <param name="on">Logged once it is in place.</param>
     public static void Apply(
         Harmony harmony,
         MethodBase target,
         Type hooks,
         string prefix,
         string postfix,
-        string done,
-        string consequence,
+        string on,
+        string off,
         Action<string> log)
     {
         try
@@ -45,13 +45,13 @@ internal static class HookPatch
                 target,
                 prefix is null ? null : new HarmonyMethod(hooks, prefix),
                 postfix is null ? null : new HarmonyMethod(hooks, postfix));
-            log(done);
+            log(on);
         }
         catch (Exception ex)
         {
-            // The null-conditional operators keep a null target from throwing here; consequence
+            // The null-conditional operators keep a null target from throwing here; off
             // tells the reader what the player loses without the hook.
-            log("could not hook " + target?.DeclaringType?.Name + "." + target?.Name + ", " + consequence + ": " + ex.Message);
+            log("could not hook " + target?.DeclaringType?.Name + "." + target?.Name + ", " + off + ": " + ex.Message);
         }
     }
 }

@@ -204,13 +204,13 @@ namespace Notifications.Core
                 return new CloseStep.Settled(settled.Kind, AfterClose.OpenedAgainToClose);
             }
 
-            // The popup went down at some point. If it is Gone now, it stayed closed; otherwise
+            // The popup went down at some point. If it is Down now, it stayed closed; otherwise
             // something of that kind showed again.
             if (settled.WasSeenDown)
             {
                 return new CloseStep.Settled(
                     settled.Kind,
-                    seen == PopupSight.Gone ? AfterClose.Closed : AfterClose.OpenedAgain);
+                    seen == PopupSight.Down ? AfterClose.Gone : AfterClose.LeftToTheGame);
             }
 
             // The close landed without the descent being seen. A close counts only when the popup goes down, so after
@@ -267,8 +267,8 @@ namespace Notifications.Core
         /// </summary>
         public static bool IsGameShowing(GameToastHandling handling, Note note, Reopen reopen, INoticeOut notices)
         {
-            // Under Talk the game shows the notice alone, and neither Raise nor Keep is called.
-            if (handling == GameToastHandling.Talk)
+            // Under Leave the game shows the notice alone, and neither Raise nor Keep is called.
+            if (handling == GameToastHandling.Leave)
             {
                 return true;
             }
