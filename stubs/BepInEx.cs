@@ -19,10 +19,11 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInDependency(string dependencyGuid, string versionRange) : Attribute
+    public sealed class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; } = dependencyGuid;
-        public string VersionRange { get; } = versionRange;
+        public BepInDependency(string dependencyGuid, string versionRange) => DependencyGUID = dependencyGuid;
+
+        public string DependencyGUID { get; }
     }
 
     public static class Paths
