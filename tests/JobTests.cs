@@ -193,6 +193,8 @@ public sealed class JobTests
         var host = new Host();
         var baskets = BattleLogicWorld.Instance._NeighborBasketReturnManager;
         baskets.SettleReturn();
+        host.Frames();
+        Assert.Empty(host.Toasts);
         baskets.pendingReturns.AddRange([1, 5]);
         baskets.SettleReturn();
         host.Frames();
