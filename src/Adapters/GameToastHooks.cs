@@ -133,7 +133,7 @@ internal static class GameToastHooks
         if (__state) _unlocksShowing--;
     }
 
-    /// <summary>Passes on whether the game shows its toast, counting it as an unlock on screen unless handling is off.</summary>
+    /// <summary>Passes on whether the game shows its toast, counting it as an unlock on screen unless handling leaves it to the game.</summary>
     private static bool Showing(GameToastHandling handling, bool isGameShowing, out bool isCounted)
     {
         isCounted = isGameShowing && handling != GameToastHandling.Leave;
