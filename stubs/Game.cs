@@ -180,7 +180,7 @@ namespace GameCore.HotUpdate
         public static void NotifyGlobal(EnumNotify_Lifecycle notify) => Singletons.Say("notice sent: " + notify);
     }
 
-    public enum ProficiencyType { None, Cooking, Farming, Crafting }
+    public enum ProficiencyType { None, Cooking }
 
     public sealed class ProficiencyLevelUpInfo
     {
@@ -246,8 +246,7 @@ namespace GameCore.HotUpdate.Battle.Logic
             StorageRoom -= cargo.Sum(row => row.Count);
             trip.ReturnSettled = true;
             trip.Busy = false;
-            Singletons.Say("drone unloaded: " + trip.CargoJson + (trip.IsCharity ? ", given to charity" : ""));
-            if (trip.IsCharity) return;
+            Singletons.Say("drone unloaded: " + trip.CargoJson);
             var list = new Pairs();
             foreach (var (id, count) in cargo) list.Add(new(id, count));
             Ac_RewardList_OpenAddItem.SendAction(list, null, 0, 0, "modal", ConstantTextTools.ToConstantTextOrEmpty("SR_Web_DroneHub_UnloadDesc"));

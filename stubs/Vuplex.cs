@@ -38,7 +38,6 @@ namespace Vuplex.WebView.Internal
             foreach (var script in _scripts) page.Append("<script>\n").Append(script.Replace("</script", "<\\/script")).Append("\n</script>\n");
             Directory.CreateDirectory(Path.GetDirectoryName(PagePath)!);
             File.WriteAllText(PagePath, page.Append("</body></html>\n").ToString());
-            callback?.Invoke("");
         }
 
         /// <summary>A message the page posted, as the web view hands it to the game.</summary>
