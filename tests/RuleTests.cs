@@ -190,7 +190,7 @@ public sealed class WaitingTests
         wait.Add(1, first, now);
         wait.Add(1, second, now);
         Assert.True(wait.Attach(1, late));
-        Assert.Equal([first, second, null], new[] { wait.Take(1), wait.Take(1), wait.Take(1) });
+        Assert.Equal([first, second, late, null], new[] { wait.Take(1), wait.Take(1), wait.Take(1), wait.Take(1) });
         wait.Add(2, late, now);
         Assert.Equal(late, wait.Take(2));
         wait.Add(3, first, now);

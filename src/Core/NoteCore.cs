@@ -147,7 +147,7 @@ public static class NoteTexts
     /// <summary>The defense numbers a finished wave reported.</summary>
     public static IReadOnlyList<NoteStat> WaveStats(IGameWords words, Reopen.Wave wave) =>
     [
-        new(Word(words, "SR_Web_TowerWaveReport_2", "Kills", "击杀"), Number(wave.KillCount), false),
+        new(Word(words, "SR_Web_TowerWaveReport_2", "Kills", "击杀"), Number(wave.KillCount), true),
         new(Word(words, "SR_Web_TowerWaveReport_3", "Device wear", "装置损耗"), Number(wave.DeviceDamage), false),
         new(Word(words, "SR_Web_TowerWaveReport_4", "Door and window wear", "门窗损耗"), Number(wave.StructureDamage), false),
     ];
