@@ -55,9 +55,9 @@ public sealed class ToastWait
     {
         if (!_toasts.TryGetValue(toastId, out var waiting)) return null;
         var reopen = waiting.Popups.Count > 0 ? waiting.Popups.Dequeue() : null;
-        // While queued popups, or a late one behind a popup taken now, remain, the entry stays. With
-        // two queued popups, the first click returns one and keeps the entry, and the second returns
-        // the other and removes it, unless a late popup waits for a third.
+        // While queued popups remain, or a late popup waits behind the one taken now, the entry
+        // stays. With two queued popups and no late one, the first click returns one and keeps the
+        // entry, and the second returns the other and removes it.
         if (waiting.Popups.Count > 0 || (reopen is not null && waiting.Late is not null)) return reopen;
 
         _toasts.Remove(toastId);
