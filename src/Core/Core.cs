@@ -187,9 +187,9 @@ namespace Notifications.Core
             settling = seen == PopupSight.Full ? settling : settling with { WasSeenDown = true };
             // The popup state is read on every frame in between, so a descent seen on any frame
             // before the answer is kept.
-            var giveItUp = frame - settling.Frame >= SettleFrames && now - settling.Since >= SettleSeconds;
+            var hasSettled = frame - settling.Frame >= SettleFrames && now - settling.Since >= SettleSeconds;
             _settling = settling;
-            return giveItUp ? Answer(settling, frame, now, seen) : null;
+            return hasSettled ? Answer(settling, frame, now, seen) : null;
         }
 
         private CloseStep Answer(Sent settled, int frame, double now, PopupSight seen)
