@@ -73,7 +73,7 @@ internal sealed class PhoneApp
 
             case PhoneStep.Probe:
                 // A page without the script says so.
-                Run("window.__slnotify||(window.vuplex&&window.vuplex.postMessage('slmod|notifications|noscript'))", now);
+                Run(PageCalls.Probe, now);
                 break;
         }
     }

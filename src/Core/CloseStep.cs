@@ -20,7 +20,7 @@ public abstract record CloseStep(PopupKind Kind)
     {
         /// <summary> The whole step as one diagnostics line. </summary>
         public string Line
-            => $"{PopupKinds.Name(Kind)}: never seen gone after its close, so the game's close action was sent again (close {Closes} of 2)";
+            => $"{PopupKinds.Name(Kind)}: never seen gone after its close, so the game's close action was sent again (close {Closes} of {PendingCloses.MostCloses})";
     }
 
     /// <summary> The popup's state after its close, as told by <see cref="After" />. </summary>
@@ -45,7 +45,7 @@ public abstract record CloseStep(PopupKind Kind)
     {
         /// <summary> The whole step as one diagnostics line. </summary>
         public string Line
-            => $"{PopupKinds.Name(Kind)}: still up after 2 closes; left visible for the player to close";
+            => $"{PopupKinds.Name(Kind)}: still up after {PendingCloses.MostCloses} closes; left visible for the player to close";
     }
 
     /// <summary> The popup was never seen open within the search window. </summary>
@@ -53,7 +53,7 @@ public abstract record CloseStep(PopupKind Kind)
     {
         /// <summary> The whole step as one diagnostics line. </summary>
         public string Line
-            => $"{PopupKinds.Name(Kind)}: toast shown, but the popup was not seen open within 5 seconds; nothing was closed";
+            => $"{PopupKinds.Name(Kind)}: toast shown, but the popup was not seen open within {PendingCloses.GiveUpSeconds} seconds; nothing was closed";
     }
 
     /// <summary> Nothing is left to close after the last close. </summary>
@@ -61,6 +61,6 @@ public abstract record CloseStep(PopupKind Kind)
     {
         /// <summary> The whole step as one diagnostics line. </summary>
         public string Line
-            => $"750 ms after the last close ({PopupKinds.Name(Kind)}), nothing is left to close";
+            => $"{PendingCloses.QuietSeconds * 1000} ms after the last close ({PopupKinds.Name(Kind)}), nothing is left to close";
     }
 }

@@ -96,8 +96,8 @@ public static class PhoneView
         json.WriteNumber("unread", history?.UnreadCount ?? 0);
         json.WriteNumber("mark", history?.LatestMark ?? 0);
         json.WriteNumber("kept", history?.Entries.Count ?? 0);
-        // The cap is a fixed 500 in every header, whatever the history holds.
-        json.WriteNumber("cap", 500);
+        // The cap is History.Cap in every header, whatever the history holds.
+        json.WriteNumber("cap", History.Cap);
         // The key is left out, not written as null, when the day is unknown.
         if (today.HasValue) json.WriteNumber("today", today.GetValueOrDefault());
         // Without text, the "text" object is omitted entirely. PhoneList does this when the page
