@@ -23,7 +23,7 @@ internal static class BasketHooks
     /// </summary>
     private static int _scheduledBefore = -1;
 
-    public static void Apply(HarmonyLib.Harmony harmony, NoticeDesk desk, Action<string> log)
+    public static void Apply(Harmony harmony, NoticeDesk desk, Action<string> log)
     {
         _desk = desk;
 

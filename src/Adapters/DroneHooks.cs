@@ -32,7 +32,7 @@ internal static class DroneHooks
 
     private static SwitchedHook? _settle;
 
-    public static void Apply(HarmonyLib.Harmony harmony, NoticeDesk desk, Action<string> log)
+    public static void Apply(Harmony harmony, NoticeDesk desk, Action<string> log)
     {
         _desk = desk;
 

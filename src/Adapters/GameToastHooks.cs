@@ -29,7 +29,7 @@ internal static class GameToastHooks
     /// <summary>
     /// The short-text hook has no postfix; both unlock hooks share AfterUnlock to undo their count.
     /// </summary>
-    public static void Apply(HarmonyLib.Harmony harmony, NoticeDesk desk, Action<string> log)
+    public static void Apply(Harmony harmony, NoticeDesk desk, Action<string> log)
     {
         _desk = desk;
 

@@ -124,15 +124,14 @@ internal sealed class PhoneApp
     /// </summary>
     private string View()
     {
-        PhoneList list = _list;
         History? history = _ledger.Current;
         // A new GameWords is made for each view, so the language is read again every time the list
         // is built.
         GameWords words = new GameWords(WebIcons.Shared(_log));
         GameStamp? stamp = GameState.Stamp();
         // Day is null when the game gives no stamp.
-        int? day = stamp is null ? (int?)null : stamp.Value.Day;
-        return list.Json(history, words, day);
+        int? day = stamp is null ? null : stamp.Value.Day;
+        return _list.Json(history, words, day);
     }
 
     private void Run(string javaScript, double now)

@@ -91,7 +91,7 @@ internal static class PopupHooks
         {
             var reopen = new Reopen.Wish(ItemConfigId, FaithValue, SurvivalValue, BuffId, WishPoolId);
             var words = new GameWords();
-            return ((Note, Reopen)?)(NoteTexts.Wish(words, reopen, words.BuffName(BuffId)), reopen);
+            return (NoteTexts.Wish(words, reopen, words.BuffName(BuffId)), reopen);
         });
     }
 

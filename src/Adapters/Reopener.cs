@@ -118,13 +118,13 @@ internal static partial class Reopener
     {
         // The field is found by name on the object's own class, and a missing field throws instead
         // of being read.
-        var field = IL2CPP.GetIl2CppField(Il2CppInterop.Runtime.IL2CPP.il2cpp_object_get_class(listPtr), name);
+        var field = IL2CPP.GetIl2CppField(IL2CPP.il2cpp_object_get_class(listPtr), name);
         if (field == IntPtr.Zero)
         {
             throw new InvalidOperationException("the game's item list has no " + name);
         }
 
-        return (int)Il2CppInterop.Runtime.IL2CPP.il2cpp_field_get_offset(field);
+        return (int)IL2CPP.il2cpp_field_get_offset(field);
     }
 
     /// <summary>

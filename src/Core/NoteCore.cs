@@ -95,7 +95,7 @@ public static class NoteTexts
         var headline = string.Join(" ", new[] { title, name, string.IsNullOrEmpty(level) ? null : "Lv." + level }.Where(part => !string.IsNullOrEmpty(part)));
         // A missing UnlockedAbility becomes "", so the split yields one blank line, Join drops it,
         // and the note has a null body.
-        var lines = ((Field(skill, "UnlockedAbility") ?? "").Split('\n')).Select(Plain).ToList();
+        var lines = (Field(skill, "UnlockedAbility") ?? "").Split('\n').Select(Plain).ToList();
         return new Note(Source(words.IsChinese), headline, Join(words, lines), NoteKind.Success);
     }
 
