@@ -12,7 +12,7 @@ using System.Collections.Generic;
 namespace Notifications.Adapters;
 
 /// <summary>
-/// Everything <see cref="NoticeFlow"/> asks of the game: raising a toast,
+/// Everything the notice flow asks of the game: raising a toast,
 /// reopening a popup, and closing popups a toast stood in for.
 ///
 /// Whether toasts are shown is asked per notice rather than cached, since the
@@ -146,7 +146,7 @@ internal sealed class NoticeDesk : INoticeOut
     }
 
     /// <summary>
-    /// A row the tester clicked in the phone app's list: its popup opens again,
+    /// A row the player clicked in the phone app's list: its popup opens again,
     /// or its toast is activated.
     /// </summary>
     public void OpenRow(long seq)

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Notifications.Core;
 
-/// 再開清單。
+/// <summary>What a notice keeps of its popup, so the popup can be opened again.</summary>
 public abstract record Reopen
 {
     /// <summary>
@@ -23,7 +23,7 @@ public abstract record Reopen
         int BuffId,
         int WishPoolId) : Reopen;
 
-    // 手寫相等：清單逐項比較，而非比參照。
+    // Equality is written out, so the lists compare item by item rather than by reference.
     public sealed record Items(
         IReadOnlyList<ItemStack> Stacks,
         IReadOnlyList<int> Kinds,
@@ -64,10 +64,10 @@ public abstract record Reopen
         int StructureDamage,
         string RewardText) : Reopen;
 
-    /// 開放字典。
+    /// <summary>The skill card's fields, by name.</summary>
     public sealed record Skill(IReadOnlyDictionary<string, string> Fields) : Reopen
     {
-        // 手寫相等：record 自動 Equals 對字典比 reference。
+        // Equality is written out, since the record's own Equals compares the dictionary by reference.
         public bool Equals(Skill? other)
             => other is not null
             && Fields.Count == other.Fields.Count

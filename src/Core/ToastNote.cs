@@ -3,7 +3,7 @@
  */
 namespace Notifications.Core;
 
-/// 氣泡實體。
+/// <summary>A toast as the toolkit raised it.</summary>
 public sealed record ToastNote(
     long Id,
     global::Note Content,
