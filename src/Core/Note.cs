@@ -2,13 +2,11 @@
  * The small value types the notice flow passes around: the note itself, its kind, an item stack,
  * the game's time stamp and the popup kinds with how a popup looks and ends after its close.
  */
-using Notifications.Core;
-
-/// <summary>One notice as a toast or a history row shows it.</summary>
-public sealed record Note(string Source, string Title, string? Body, NoteKind Kind);
-
 namespace Notifications.Core
 {
+    /// <summary>One notice as a toast or a history row shows it.</summary>
+    public sealed record Note(string Source, string Title, string? Body, NoteKind Kind);
+
     public enum NoteKind { Info, Success, Warning, Error }
 
     /// <summary>One item of a grant: the game's item id and how many.</summary>

@@ -6,7 +6,7 @@ namespace Notifications.Core;
 /// <summary>A toast as the toolkit raised it.</summary>
 public sealed record ToastNote(
     long Id,
-    global::Note Content,
+    Note Content,
     DateTime RaisedAtUtc,
     bool HasClickAction,
     bool IsMerge)
