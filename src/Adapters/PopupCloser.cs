@@ -26,21 +26,21 @@ internal sealed class PopupCloser
     /// Routine progress goes to _note, while failures, a popup left visible and a given-up close go
     /// to _log.
     /// </summary>
-    private readonly System.Action<string> _log;
-    private readonly System.Action<string> _note;
+    private readonly Action<string> _log;
+    private readonly Action<string> _note;
     /// <summary>
     /// Built once here and reused on every Tick, instead of converting the SightOf method group to
     /// a new delegate on each call.
     /// </summary>
-    private readonly System.Func<PopupKind, PopupSight> _sight;
+    private readonly Func<PopupKind, PopupSight> _sight;
     private readonly PendingCloses _pending = new();
     /// <summary>
     /// Keys are the descriptions passed to Fail, and the popup's name is part of each, so the same
     /// failure for two kinds is reported once for each.
     /// </summary>
-    private readonly System.Collections.Generic.HashSet<string> _reportedFailures = new();
+    private readonly HashSet<string> _reportedFailures = new();
 
-    public PopupCloser(System.Action<string> log, System.Action<string> note)
+    public PopupCloser(Action<string> log, Action<string> note)
     {
         _log = log;
         _note = note;
@@ -101,7 +101,7 @@ internal sealed class PopupCloser
             SendClose(kind);
             _note(line);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Fail("closing the " + PopupKinds.Name(kind) + ", which stays up", ex);
         }
@@ -143,7 +143,7 @@ internal sealed class PopupCloser
                 GameCore.HotUpdate.ReduxUI.Ac_SkillLevelUpPopup_Close.SendAction();
                 break;
             default:
-                throw new System.ArgumentOutOfRangeException(nameof(kind), kind, null);
+                throw new ArgumentOutOfRangeException(nameof(kind), kind, null);
         }
     }
 
@@ -172,7 +172,7 @@ internal sealed class PopupCloser
             // is not a full one, answers Summary rather than Down.
             return presentation != null && Notifications.Core.ItemPopup.IsFull(presentation) ? PopupSight.Full : PopupSight.Summary;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Fail("asking whether the " + PopupKinds.Name(kind) + " is up", ex);
             // A failed check answers Down, the same as a window that is not up.
@@ -202,7 +202,7 @@ internal sealed class PopupCloser
 
             return ItemsPresentation(ui) ?? "unreadable";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Fail("reading the received-items window", ex);
             return "unreadable";
@@ -227,7 +227,7 @@ internal sealed class PopupCloser
                 null => "unknown",
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Fail("asking whether a window that blocks hotkeys is up", ex);
             return "unknown";
@@ -247,7 +247,7 @@ internal sealed class PopupCloser
             // The game fills a native list passed to it, and the names are copied one by one into
             // a managed list so string.Join can use them.
             var names = new Il2CppSystem.Collections.Generic.List<string>();
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             ui.GetOpenUITypeNames(names);
             for (var index = 0; index < names.Count; index++)
             {
@@ -256,7 +256,7 @@ internal sealed class PopupCloser
 
             return list.Count == 0 ? "none" : string.Join(", ", list);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Fail("listing the open windows", ex);
             return "unreadable";
@@ -266,15 +266,15 @@ internal sealed class PopupCloser
     // The popup's own window class: the one its toggle button's role opens and closes.
     private static Il2CppSystem.Type WebUiOf(PopupKind kind) => kind switch
     {
-        PopupKind.Wish => Il2CppInterop.Runtime.Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_WishFinished>(),
-        PopupKind.Items => Il2CppInterop.Runtime.Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_RewardList>(),
-        PopupKind.Wave => Il2CppInterop.Runtime.Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_TowerWaveReport>(),
-        PopupKind.Skill => Il2CppInterop.Runtime.Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_SkillLevelUpPopup>(),
-        _ => throw new System.ArgumentOutOfRangeException(nameof(kind), kind, null),
+        PopupKind.Wish => Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_WishFinished>(),
+        PopupKind.Items => Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_RewardList>(),
+        PopupKind.Wave => Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_TowerWaveReport>(),
+        PopupKind.Skill => Il2CppType.Of<GameCore.HotUpdate.ReduxUI.WebUI_SkillLevelUpPopup>(),
+        _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
     };
 
     // Reported once per thing, so a game that never yields the answer does not turn the log into noise.
-    private void Fail(string doing, System.Exception ex)
+    private void Fail(string doing, Exception ex)
     {
         // HashSet.Add answers false for a description already seen, so repeats are dropped
         // silently.

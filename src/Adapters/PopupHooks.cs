@@ -35,7 +35,7 @@ internal static class PopupHooks
     /// Each patch is handed over as a lambda, so when it is actually applied is left to its
     /// SwitchedHook.
     /// </summary>
-    public static void Apply(Harmony harmony, NoticeDesk desk, System.Action<string> log)
+    public static void Apply(Harmony harmony, NoticeDesk desk, Action<string> log)
     {
         _desk = desk;
 
@@ -194,7 +194,7 @@ internal static class PopupHooks
     {
         // For example, pairs (101, 3) and (205, 1) become ItemStack(101, 3) and ItemStack(205, 1),
         // in list order.
-        var stacks = new System.Collections.Generic.List<ItemStack>();
+        var stacks = new List<ItemStack>();
         if (list != null)
         {
             for (var index = 0; index < list.Count; index++)
@@ -206,10 +206,10 @@ internal static class PopupHooks
 
         // A null kinds list stays null rather than empty, and Reopener's GameKinds turns it back
         // into null when the popup is reopened.
-        System.Collections.Generic.List<int> kindList = null;
+        List<int> kindList = null;
         if (kinds != null)
         {
-            kindList = new System.Collections.Generic.List<int>();
+            kindList = new List<int>();
             for (var index = 0; index < kinds.Count; index++)
             {
                 kindList.Add(kinds[index]);

@@ -21,7 +21,7 @@ internal sealed class ToastBridge
     private const string ToolkitGuid = "com.dev.survivallog.exiledtoolkit";
 
     private readonly Ledger _ledger;
-    private readonly System.Action<string> _log;
+    private readonly Action<string> _log;
     private ConfigEntry<bool> _toastsShown;
     /// <summary>
     /// Set on the first lookup even when that lookup found nothing, so a missing setting is looked
@@ -30,14 +30,14 @@ internal sealed class ToastBridge
     private bool _hasLookedForSetting;
     private readonly ToastWait _waiting = new();
 
-    public ToastBridge(Ledger ledger, System.Action<string> log)
+    public ToastBridge(Ledger ledger, Action<string> log)
     {
         _ledger = ledger;
         _log = log;
     }
 
     // Zero when no toast was raised.
-    public long Show(Note note, Reopen reopen, System.Action onClick)
+    public long Show(Note note, Reopen reopen, Action onClick)
     {
         // The click handler is added to the built request with a with expression, so Request never
         // deals with it.
